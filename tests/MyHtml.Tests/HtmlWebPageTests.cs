@@ -1,6 +1,5 @@
 namespace MyHtml.Tests
 {
-    using System;
     using System.IO;
     using System.Net;
     using System.Net.Sockets;
@@ -84,7 +83,7 @@ namespace MyHtml.Tests
         {
             CookieCollection cookies = Cookies("127.0.0.1"), given = cookies;
             string body = new HtmlWebPage(Serve("127.0.0.1") + "page").post("q=é", "http://ref/", ref cookies);
-            Assert.Equal("POST /page", body.Substring(0, 10));
+            Assert.StartsWith("POST /page", body);
             Assert.Contains("\nCookie: s=9\nReferer: http://ref/\napplication/x-www-form-urlencoded 4\nq=é", body);
             Assert.Same(given, cookies);
             Assert.Equal("2", cookies["b"].Value);
