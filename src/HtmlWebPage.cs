@@ -53,7 +53,7 @@ namespace MyHtml
             // dropped after the call. Use getCookies to keep them.
             req.CookieContainer = new CookieContainer();
             req.UserAgent = "Mozilla/5.0 (Windows; U; Windows NT 5.1; en-US; rv:1.9.0.13) Gecko/2009080717 Firefox/3.0.13";
-            HttpWebResponse resp = (HttpWebResponse) req.GetResponse();
+            using HttpWebResponse resp = (HttpWebResponse) req.GetResponse();
             // StreamReader decodes as UTF-8 unless the body starts with a byte order mark. A
             // charset named in the response headers is not consulted.
             StreamReader sr = new StreamReader (resp.GetResponseStream());
@@ -72,7 +72,7 @@ namespace MyHtml
             req.AllowAutoRedirect = true;
             req.CookieContainer = new CookieContainer();
             req.UserAgent = "Mozilla/5.0 (Windows; U; Windows NT 5.1; en-US; rv:1.9.0.13) Gecko/2009080717 Firefox/3.0.13";
-            HttpWebResponse resp = (HttpWebResponse) req.GetResponse();
+            using HttpWebResponse resp = (HttpWebResponse) req.GetResponse();
             StreamReader sr = new StreamReader (resp.GetResponseStream());
             string outStr = sr.ReadToEnd();
             sr.Close();
@@ -87,7 +87,7 @@ namespace MyHtml
             req.CookieContainer = new CookieContainer();
             req.CookieContainer.Add(cookies);
             req.UserAgent = "Mozilla/5.0 (Windows; U; Windows NT 5.1; en-US; rv:1.9.0.13) Gecko/2009080717 Firefox/3.0.13";
-            HttpWebResponse resp = (HttpWebResponse) req.GetResponse();
+            using HttpWebResponse resp = (HttpWebResponse) req.GetResponse();
             StreamReader sr = new StreamReader (resp.GetResponseStream());
             string outStr = sr.ReadToEnd();
             sr.Close();
@@ -104,7 +104,7 @@ namespace MyHtml
             req.CookieContainer = new CookieContainer();
             req.CookieContainer.Add(cookies);
             req.UserAgent = "Mozilla/5.0 (Windows; U; Windows NT 5.1; en-US; rv:1.9.0.13) Gecko/2009080717 Firefox/3.0.13";
-            HttpWebResponse resp = (HttpWebResponse) req.GetResponse();
+            using HttpWebResponse resp = (HttpWebResponse) req.GetResponse();
             StreamReader sr = new StreamReader (resp.GetResponseStream());
             string outStr = sr.ReadToEnd();
             sr.Close();
@@ -162,9 +162,9 @@ namespace MyHtml
             // GetRequestStream opens the body. For example, "q=é" is 3 characters but 4 bytes.
             req.ContentLength = postArray.Length;
             req.ContentType = "application/x-www-form-urlencoded";
-            Stream postStream = req.GetRequestStream();
+            using Stream postStream = req.GetRequestStream();
             postStream.Write(postArray, 0, postArray.Length);
-            HttpWebResponse resp = (HttpWebResponse) req.GetResponse();
+            using HttpWebResponse resp = (HttpWebResponse) req.GetResponse();
             // A null collection is replaced here, so the caller's variable receives the cookies
             // even when it passed none. An existing collection is added to in place, and a cookie
             // with the same name, path and domain replaces the earlier one.
@@ -200,9 +200,9 @@ namespace MyHtml
             // GetRequestStream opens the body.
             req.ContentLength = postArray.Length;
             req.ContentType = "application/x-www-form-urlencoded";
-            Stream postStream = req.GetRequestStream();
+            using Stream postStream = req.GetRequestStream();
             postStream.Write(postArray, 0, postArray.Length);
-            HttpWebResponse resp = (HttpWebResponse) req.GetResponse();
+            using HttpWebResponse resp = (HttpWebResponse) req.GetResponse();
             // Same as above: a null collection is replaced here, and an existing collection is
             // added to in place.
             if (cookies == null)

@@ -49,6 +49,27 @@ namespace MyHtml.Tests
             return "http://127.0.0.1:" + port + "/";
         }
 
+        // Answers one request with a body cut short, then tells whether the client closes the
+        // connection within five seconds.
+        private static Task<bool> Truncate(out string url)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            url = "http://127.0.0.1:" + ((IPEndPoint) listener.LocalEndpoint).Port + "/page";
+            return Task.Run(() =>
+            {
+                using Socket client = listener.AcceptSocket();
+                listener.Stop();
+                client.ReceiveTimeout = 5000;
+                byte[] buf = new byte[4096];
+                client.Receive(buf);
+                client.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100\r\n\r\nabc"));
+                client.Shutdown(SocketShutdown.Send);
+                try { while (client.Receive(buf) > 0) {} return true; }
+                catch (SocketException) { return false; }
+            });
+        }
+
         private static CookieCollection Cookies(string domain)
         {
             CookieCollection cookies = new CookieCollection();
@@ -110,6 +131,18 @@ namespace MyHtml.Tests
             Assert.Contains("Cookie: s=9\nReferer: http://ref/\napplication/x-www-form-urlencoded 3\nq=1",
                 page.post("q=1", "http://ref/", ref cookies, proxy));
             Assert.Equal("2", cookies["b"].Value);
+        }
+
+        [Fact]
+        public void FailedBodyReadClosesConnection()
+        {
+            Task<bool> closed = Truncate(out string url);
+            Assert.ThrowsAny<IOException>(() => new HtmlWebPage(url).getWebPage());
+            Assert.True(closed.Result);
+            closed = Truncate(out url);
+            CookieCollection cookies = null;
+            Assert.ThrowsAny<IOException>(() => new HtmlWebPage(url).post("q=1", "", ref cookies));
+            Assert.True(closed.Result);
         }
     }
 }
