@@ -100,7 +100,6 @@ namespace MyHtml
             HttpWebRequest req = (HttpWebRequest) WebRequest.Create (url);
             req.Proxy = proxy;
             req.AllowAutoRedirect = true;
-            req.AllowAutoRedirect = true;
             req.CookieContainer = new CookieContainer();
             req.CookieContainer.Add(cookies);
             req.UserAgent = "Mozilla/5.0 (Windows; U; Windows NT 5.1; en-US; rv:1.9.0.13) Gecko/2009080717 Firefox/3.0.13";
