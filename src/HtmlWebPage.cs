@@ -155,7 +155,7 @@ namespace MyHtml
                 req.Referer = referer;
             if (cookies != null)
                 req.CookieContainer.Add(cookies);
-            byte[] postArray = System.Text.Encoding.UTF8.GetBytes(postData);
+            byte[] postArray = Encoding.UTF8.GetBytes(postData);
             req.Method = "POST";
             // ContentLength counts the UTF-8 bytes, not the characters, and must be set before
             // GetRequestStream opens the body. For example, "q=é" is 3 characters but 4 bytes.
@@ -193,7 +193,7 @@ namespace MyHtml
                 req.Referer = referer;
             if (cookies != null)
                 req.CookieContainer.Add(cookies);
-            byte[] postArray = System.Text.Encoding.UTF8.GetBytes(postData);
+            byte[] postArray = Encoding.UTF8.GetBytes(postData);
             req.Method = "POST";
             // ContentLength counts the UTF-8 bytes, not the characters, and must be set before
             // GetRequestStream opens the body.
